@@ -8,8 +8,6 @@ using CEActExtraction.Settings;
 using CEActExtraction.Settings.ExtractionTypes;
 using CEActExtInfoExport;
 using CEActExtraction;
-using CEActRouting;
-using CEActRouting.Settings;
 using CEActZoneSelection.Settings;
 using CEScripting;
 using System;
@@ -146,7 +144,7 @@ namespace CEActZoneSelection
             }
 
             //merge multi line values following designated logic if mergelogic is different than processline
-            if (settings.MergeZonesLogic != MergeZonesLogic.ProcessLine)
+            if (settings.MergeZonesLogic != MergeZonesLogic.NoMerging)
             {
                 MergeAllFields(docProcess, settings);
             }
@@ -199,7 +197,7 @@ namespace CEActZoneSelection
 
                 //if confirm type is different than none, we need to mark batch as modified as all fields
                 //will require manual revision
-                if (settings.ConfirmType != ValidationConfirmTypes.None)
+                if (settings.ConfirmType != ValidationConfirmTypes.InvalidField)
                 {
                     hasModified = true;
                 }

@@ -9,7 +9,6 @@ using System.Xml;
 
 using CECommon;
 using CECommon.Interfaces;
-using CECommon.Properties;
 using CECommon.Settings;
 using CECommon.Structures;
 using CEScripting;
