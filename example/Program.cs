@@ -37,10 +37,18 @@ namespace CEActZoneSelection.Example
             string processFile = args.Skip(2).FirstOrDefault(a => !a.StartsWith("--")) ?? "batch.json";
             var process = Crypto.DeserializeDocProcess(processFile);
 
-            if (args[0] == "run")
-                Run(settings, process, options.Contains("--schedule"), options.Contains("--designer"));
-            else
-                Dossier(settings, process, options.Contains("--origin"), options.Contains("--unconfident-only"));
+            try
+            {
+                if (args[0] == "run")
+                    Run(settings, process, options.Contains("--schedule"), options.Contains("--designer"));
+                else
+                    Dossier(settings, process, options.Contains("--origin"), options.Contains("--unconfident-only"));
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("Error: " + ex.Message);
+                return 1;
+            }
             return 0;
         }
 

@@ -5,12 +5,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.Emit;
+using Microsoft.CodeAnalysis.Text;
 
 namespace CEScripting.CodeAnalysis
 {
@@ -36,9 +38,18 @@ namespace CEScripting
         private static readonly List<ScriptDocument> documents = new List<ScriptDocument>();
         private static CodeAnalysis.BuildResult lastBuild;
         private static Assembly lastAssembly;
+        private static Guid projectId;
 
         /// <summary>The project whose scripts these are; the compiled assembly's name holds its id.</summary>
-        public static Guid ProjectId { get; set; }
+        public static Guid ProjectId
+        {
+            get => projectId;
+            set
+            {
+                projectId = value;
+                Changed();
+            }
+        }
 
         public static bool IsValidClassName(string name)
         {
@@ -107,7 +118,7 @@ namespace CEScripting
             var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator)
                 .Select(p => MetadataReference.CreateFromFile(p));
             var compilation = CSharpCompilation.Create("Scripts_" + ProjectId,
-                documents.Select(d => CSharpSyntaxTree.ParseText(d.Text, path: Path.Combine(d.Folder, d.Name + ".cs"), cancellationToken: ct)),
+                documents.Select(d => CSharpSyntaxTree.ParseText(SourceText.From(d.Text, Encoding.UTF8), path: Path.Combine(d.Folder, d.Name + ".cs"), cancellationToken: ct)),
                 references, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
 
             using var peStream = new MemoryStream();

@@ -23,6 +23,7 @@ namespace CEActZoneSelection.Tests
         {
             Global.ExecutingAssembly = ExecutingAssembly.Stand_Alone;
             Global.IsDesignerModeAdvanced = false;
+            CEScripting.Scripting.ProjectId = Guid.Empty;
             Directory.CreateDirectory(Path.Combine(Folder, "lists"));
         }
 
