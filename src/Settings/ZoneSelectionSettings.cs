@@ -205,7 +205,7 @@ namespace CEActZoneSelection.Settings
 			var codeBase = Assembly.GetExecutingAssembly().Location;
 			// The assembly path goes through UriBuilder and is then unescaped, so the result is a
 			// plain file system path.
-			var uri = new UriBuilder(codeBase);
+			var uri = new UriBuilder(new Uri(codeBase));
 			var path = Uri.UnescapeDataString(uri.Path);
 
 			return Path.Combine(Path.GetDirectoryName(path), "icons");
