@@ -108,11 +108,11 @@ namespace CEActZoneSelection.Example
                 ProgressCallback = i => Console.WriteLine($"Document {i}")
             };
 
-            var deleted = service.DeleteFieldDossier(parameters);
             Console.WriteLine("DeleteFieldDossier:");
+            var deleted = service.DeleteFieldDossier(parameters);
             PrintItems(process, deleted);
-            var extrapolated = service.ExtrapolateDossier(parameters);
             Console.WriteLine("ExtrapolateDossier:");
+            var extrapolated = service.ExtrapolateDossier(parameters);
             PrintItems(process, extrapolated);
 
             service.ApplyTempBwListChanges(isUnconfidentOnly, deleted.Results);
