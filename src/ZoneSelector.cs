@@ -143,7 +143,7 @@ namespace CEActZoneSelection
                 }
             }
 
-            //merge multi line values following designated logic if mergelogic is different than processline
+            //merge multi line values following designated logic if mergelogic is different than no merging
             if (settings.MergeZonesLogic != MergeZonesLogic.NoMerging)
             {
                 MergeAllFields(docProcess, settings);
@@ -195,7 +195,7 @@ namespace CEActZoneSelection
                     hasModified = true;
                 }
 
-                //if confirm type is different than none, we need to mark batch as modified as all fields
+                //if confirm type is different than invalid field, we need to mark batch as modified as all fields
                 //will require manual revision
                 if (settings.ConfirmType != ValidationConfirmTypes.InvalidField)
                 {
