@@ -61,16 +61,17 @@ namespace Aspose.Pdf
         internal readonly Document document;
         internal readonly int number;
         private readonly UglyToad.PdfPig.Content.Page page;
+        private Resources resources;
 
         internal Page(Document document, int number)
         {
             this.document = document;
             this.number = number;
             page = document.pdf.GetPage(number);
-            Resources = new Resources(page.GetImages().ToList());
         }
 
-        public Resources Resources { get; }
+        /// <summary>Read when first asked for, so that a page that is only rendered never lists its images.</summary>
+        public Resources Resources => resources ??= new Resources(page.GetImages().ToList());
 
         public void Accept(Text.TextFragmentAbsorber absorber)
         {
