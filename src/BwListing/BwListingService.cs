@@ -42,6 +42,7 @@ namespace CEActZoneSelection.BwListing
         private Dictionary<string, ConsolidatedListEntry> _cachedBlacklist;
         private Dictionary<string, ConsolidatedListEntry> _cachedWhitelist;
         private string _lastCacheKey;
+        private List<WorkflowDocument> _lastCacheDocuments;
         private DateTime _lastCacheTime;
         private string _defaultDescriptionValue;
 
@@ -60,15 +61,13 @@ namespace CEActZoneSelection.BwListing
             List<WorkflowDocument> documentsToProcess,
             bool isOriginDossierManager)
         {
-            // The key holds only the document count, not which documents are included. Two calls
-            // with different documents but the same count, path, dossier id and flag share a cache
-            // entry, even though the cutoffs built from each document's last-update times may
-            // differ.
-            var currentCacheKey = $"{bwListsPath}|{processIdExternal}|{isOriginDossierManager}|{documentsToProcess.Count}";
+            // The cutoffs are built from the documents' last-update times and IsIgnoreTimeStamps,
+            // so the cache is reused only for the same documents and the same setting.
+            var currentCacheKey = $"{bwListsPath}|{processIdExternal}|{isOriginDossierManager}|{IsIgnoreTimeStamps}|{documentsToProcess.Count}";
             
             // Check if we need to refresh cache
             if (_cachedBlacklist != null && _cachedWhitelist != null && 
-                _lastCacheKey == currentCacheKey && 
+                _lastCacheKey == currentCacheKey && _lastCacheDocuments.SequenceEqual(documentsToProcess) &&
                 (DateTime.Now - _lastCacheTime).TotalSeconds < 30) // 30 second cache
             {
                 // Check if any BwList files have been modified since last cache
@@ -85,6 +84,7 @@ namespace CEActZoneSelection.BwListing
             _cachedBlacklist = result.blacklist;
             _cachedWhitelist = result.whitelist;
             _lastCacheKey = currentCacheKey;
+            _lastCacheDocuments = documentsToProcess;
             _lastCacheTime = DateTime.Now;
             
             return result;
@@ -634,8 +634,8 @@ namespace CEActZoneSelection.BwListing
                         // Start with original line
                         var modifiedLine = line;
                         
-                        // Prepend a timestamp when the file lacks timestamps
-                        if (!firstThreeLinesHaveProperFormat)
+                        // Prepend a timestamp to each line that lacks one when the file lacks timestamps
+                        if (!firstThreeLinesHaveProperFormat && (parts.Length < 2 || !DateTime.TryParse(parts[0], out _)))
                         {
                             modifiedLine = $"{timestampString};{line}";
                             parts = modifiedLine.Split(';');
@@ -908,11 +908,11 @@ namespace CEActZoneSelection.BwListing
                 parameters.CancellationToken.ThrowIfCancellationRequested();
                 parameters.ProgressCallback?.Invoke(cntr++);
 
-                // These dictionaries use the default case-sensitive comparer. Two entries that
-                // clean to the same string keep the first description seen.
-                var dossierAllowedValues = new Dictionary<string, string>();
-                var dossierInvalidValues = new Dictionary<string, string>();
-                var globalValues = new Dictionary<string, string>();
+                // The values are searched ignoring case, so two entries that clean to the same
+                // string in any case keep the first description seen.
+                var dossierAllowedValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var dossierInvalidValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var globalValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 
                 // Categorize values by source type
                 foreach (var whitelistEntry in consolidatedWhitelist.Values.Where(e => e.IsActive))

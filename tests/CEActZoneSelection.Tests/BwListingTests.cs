@@ -126,7 +126,6 @@ namespace CEActZoneSelection.Tests
             Assert.Equal("Removed:Global:Bravo PageUnconfirmed:Global:", Summary(service.DeleteFieldDossier(Parameters(process))));
 
             process.Documents.ForEach(d => d.DossierBlackListGlobalLastUpdate = new DateTime(2026, 3, 1, 10, 0, 0));
-            service.ClearCache();
             service.IsIgnoreTimeStamps = true;
             Assert.Equal(2, service.DeleteFieldDossier(Parameters(process)).Results.Count(r => r.Action == Actions.Removed));
         }
@@ -136,13 +135,14 @@ namespace CEActZoneSelection.Tests
         {
             var process = Process("Café");
             string file = Path.Combine(batches.Folder, "lists", "[Global]_WL_All.txt");
-            File.WriteAllText(file, "Café\n\nOther\n", Encoding.Latin1);
+            File.WriteAllText(file, "Café\n\nOther\n2026-01-01 10:00:00;Third\n", Encoding.Latin1);
 
             var result = service.ExtrapolateDossier(Parameters(process));
 
             var lines = File.ReadAllLines(file, Encoding.UTF8);
-            Assert.Equal(2, lines.Length);
+            Assert.Equal(3, lines.Length);
             Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d;Café;Personal$", lines[0]);
+            Assert.Equal("2026-01-01 10:00:00;Third;Personal", lines[2]);
             Assert.Equal("RefusalGroundChanged:Global:Café PageUnconfirmed:Global: Added:Global:Other PageUnconfirmed:Global:", Summary(result));
         }
 
@@ -165,6 +165,7 @@ namespace CEActZoneSelection.Tests
 
             service.ClearCache();
             Assert.Equal("", Summary(service.DeleteFieldDossier(Parameters(process))));
+            Assert.Equal("Removed:Global:Alpha PageUnconfirmed:Global: Removed:Global:Bravo PageUnconfirmed:Global:", Summary(service.DeleteFieldDossier(Parameters(Process("Alpha", "Bravo")))));
             Assert.Equal("Performance: No data available (cache empty)", new BwListingService(null).GetPerformanceStats());
         }
     }
