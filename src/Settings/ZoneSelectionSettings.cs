@@ -353,8 +353,9 @@ namespace CEActZoneSelection.Settings
 		public static event Func<Guid, BaseDataset> GetDatabase;
 
 		/// <summary>
-		/// This handler is called directly by the XlsExportSettingsId getter without a null check.
-		/// XlsExportSettings checks for null first and otherwise uses the stored profiles.
+		/// When a handler is attached it resolves the export profile. Without one, the
+		/// XlsExportSettingsId getter leaves an empty id empty and XlsExportSettings uses the
+		/// stored profiles.
 		/// </summary>
 		public static event Func<Guid, ExtInfoExportSettings> GetXlsExportSettings;
 
@@ -442,7 +443,7 @@ namespace CEActZoneSelection.Settings
 			get
 			{
 				if (xlsExportSettingsId == Guid.Empty)
-					xlsExportSettingsId = GetXlsExportSettings(xlsExportSettingsId)?.Id ?? Guid.Empty;
+					xlsExportSettingsId = GetXlsExportSettings?.Invoke(xlsExportSettingsId)?.Id ?? Guid.Empty;
 
 				return xlsExportSettingsId;
 			}
@@ -829,9 +830,9 @@ namespace CEActZoneSelection.Settings
 			// it is added only once.
 			StoredScript = Scripting.DocumentLoadAndGetText(Name, FolderName, "", false, true);
 
-			// XlsExportSettings can return null when a handler returns nothing, and this line does
-			// not check for null.
-			if (!XlsExportSettings.IsDefault && !StoredProfiles.Contains(XlsExportSettings))
+			// XlsExportSettings is null when the handler returns nothing or no export profile is
+			// stored; then nothing is added.
+			if (XlsExportSettings?.IsDefault == false && !StoredProfiles.Contains(XlsExportSettings))
 				StoredProfiles.Add(XlsExportSettings);
 		}
 

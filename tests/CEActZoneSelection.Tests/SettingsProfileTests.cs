@@ -81,9 +81,11 @@ namespace CEActZoneSelection.Tests
         public void StoredItemsCarryTheScriptAndTheLinkedExportProfile()
         {
             var export = new ExtInfoExportSettings() { Id = Guid.NewGuid() };
-            settings.StoredProfiles.Add(export);
             Scripting.AddDocument(ZoneSelectionSettings.FolderName, "Profile", "class A { }", false, true);
+            settings.StoreItems();
+            Assert.Empty(settings.StoredProfiles);
 
+            settings.StoredProfiles.Add(export);
             settings.StoreItems();
             settings.StoreItems();
             Assert.Equal(("class A { }", 1), (settings.StoredScript, settings.StoredProfiles.Count));

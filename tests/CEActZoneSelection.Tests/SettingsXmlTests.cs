@@ -29,6 +29,7 @@ namespace CEActZoneSelection.Tests
             Assert.Equal(("Name", 80, 40, "Person", true), (field.Name, field.ValidConfidenceUpper, field.ValidConfidenceLower, field.InitialDescriptionValue, field.IsExtrapolateParts));
             var button = Assert.Single(loaded.ActionButtons);
             Assert.Equal(("Run", "Run script", Shortcuts.F5, "execute"), (button.Name, button.Text, button.Shortcut, button.Icon));
+            Assert.Equal(Guid.Empty.ToString(), new ZoneSelectionSettings().SaveToXml(xml)["XlsExportSettingsId"].InnerText);
         }
 
         [Fact]
