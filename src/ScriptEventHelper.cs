@@ -90,11 +90,9 @@ internal class ScriptEventHelper
         {
             progress.Report(new ProgressMessage(s, processId));
         });
-        // LogInfo messages are reported with the Error progress type, while LogMsg uses the
-        // default type.
         Action<string> logInfo = new Action<string>((s) =>
         {
-            progress.Report(new ProgressMessage(s, processId, ProgressTypes.Error));
+            progress.Report(new ProgressMessage(s, processId, ProgressTypes.Info));
         });
         script.LogInfo = logInfo;
         script.LogMsg = logMsg;

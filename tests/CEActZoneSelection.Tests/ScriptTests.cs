@@ -59,7 +59,7 @@ public class Profile : ZoneSelectionScriptBase
 
             Assert.Equal(new[] { "loaded 1", "document 1", "validated", "closed ReturnZoneCorrection" },
                 batches.Messages.Where(m => !m.Text.StartsWith("--") && !m.Text.StartsWith("Cleaning")).Select(m => m.Text));
-            Assert.Equal(ProgressTypes.Error, batches.Messages.Single(m => m.Text == "validated").Type);
+            Assert.Equal(ProgressTypes.Info, batches.Messages.Single(m => m.Text == "validated").Type);
             Assert.Equal(ActivityStates.ReturnZoneCorrection, process.Process.ActivityState);
         }
 
