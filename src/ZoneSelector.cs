@@ -281,17 +281,17 @@ namespace CEActZoneSelection
                 //set document tagging as needed
                 if (settings.IsDocumentTaggingAutomated)
                 {
-                    var plainText = false;
+                    var hasLocatedZones = false;
 
                     List<ZoneSelectionField> valFields = settings.DocumentValFields.ToList();
 
                     //loop extraction results to find any field having located zones
                     foreach (var field in doc.ExtractionResults.Results)
                     {
-                        // The loop stops at the first field with a located zone; plainText then
+                        // The loop stops at the first field with a located zone; hasLocatedZones then
                         // picks entry 1 of the dictionary, otherwise entry 0.
-                        plainText = (field != null && field.Alternatives.Any(p => p.Line != null));
-                        if (plainText)
+                        hasLocatedZones = (field != null && field.Alternatives.Any(p => p.Line != null));
+                        if (hasLocatedZones)
                         {
                             break;
                         }
@@ -307,7 +307,7 @@ namespace CEActZoneSelection
                         // exist.
                         if (ext.DictionaryDataList.Count > 1)
                         {
-                            doc.DocumentTags = new List<string>() { ext.DictionaryDataList[plainText ? 1 : 0].Key };
+                            doc.DocumentTags = new List<string>() { ext.DictionaryDataList[hasLocatedZones ? 1 : 0].Key };
                         }
                     }
                 }
@@ -813,7 +813,7 @@ namespace CEActZoneSelection
                                 // This uses the container's lower bound, not the field's, so that
                                 // after snapping the zone falls into the container's "below upper"
                                 // bucket.
-                                alt.Confidence = (double)fieldTarget.ValidationMinConfidenceLower;
+                                alt.Confidence = fieldTarget.ValidationMinConfidenceLower;
                             }
                             else if (alt.Confidence < field.ValidationMinConfidenceLower && alt.Confidence >= validMinConfLower)
                             {
@@ -919,7 +919,7 @@ namespace CEActZoneSelection
         private void RemoveDuplicateUnconfident(IExtractionResult fieldTarget, int minConfidence)
         {
             //now remove merged alternatives below the minimum confidence when they are repeated (duplicated - showing again same thing separated as words) IF they are in same zone
-            var orderedAlts = fieldTarget.Alternatives.ToList().Where(p => p.Line != null).ToList().OrderBy(p => p.MediaIndex).ThenBy(p => p.PageIndex).ThenBy(p => p.Line.Top).ThenBy(p => p.Line.Left).ToList();
+            var orderedAlts = fieldTarget.Alternatives.Where(p => p.Line != null).OrderBy(p => p.MediaIndex).ThenBy(p => p.PageIndex).ThenBy(p => p.Line.Top).ThenBy(p => p.Line.Left).ToList();
 
             if (orderedAlts.Any())
             {
