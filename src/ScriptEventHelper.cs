@@ -86,16 +86,14 @@ internal class ScriptEventHelper
         script = (ZoneSelectionScriptBase)Activator.CreateInstance(type);
         script.SourceApplication = SourceApplications.Engine;
 
-        Action<string> logMsg = new Action<string>((s) =>
-        {
-            progress.Report(new ProgressMessage(s, processId));
-        });
-        Action<string> logInfo = new Action<string>((s) =>
+        script.LogInfo = (s) =>
         {
             progress.Report(new ProgressMessage(s, processId, ProgressTypes.Info));
-        });
-        script.LogInfo = logInfo;
-        script.LogMsg = logMsg;
+        };
+        script.LogMsg = (s) =>
+        {
+            progress.Report(new ProgressMessage(s, processId));
+        };
 
         // This process wraps the docProcess passed to Initialize; the batch events below build a
         // new wrapper for the batch they receive.
