@@ -746,7 +746,7 @@ namespace CEActZoneSelection.BwListing
                             {
                                 result.Results.Add(new BwListResultItem(
                                     doc,
-                                    alternativesToRemove.ToList(),
+                                    alternativesToRemove,
                                     Actions.Removed,
                                     extZone,
                                     blacklistEntry.Source));
@@ -801,7 +801,7 @@ namespace CEActZoneSelection.BwListing
             var sFileBLNameInvalidModifiedTime = File.Exists(sFileBLNameInvalid) ? new FileInfo(sFileBLNameInvalid).LastWriteTime : DateTime.Now;
             var gFileBLNameModifiedTime = File.Exists(gFileBLName) ? new FileInfo(gFileBLName).LastWriteTime : DateTime.Now;
             var sFileWLNameModifiedTime = File.Exists(sFileWLName) ? new FileInfo(sFileWLName).LastWriteTime : DateTime.Now;
-            var sFileWLNameModifiedInvalidTime = File.Exists(sFileWLNameInvalid) ? new FileInfo(sFileWLNameInvalid).LastWriteTime : DateTime.Now;
+            var sFileWLNameInvalidModifiedTime = File.Exists(sFileWLNameInvalid) ? new FileInfo(sFileWLNameInvalid).LastWriteTime : DateTime.Now;
             var gFileWLNameModifiedTime = File.Exists(gFileWLName) ? new FileInfo(gFileWLName).LastWriteTime : DateTime.Now;
 
             // Always ensure Global files exist
@@ -828,7 +828,7 @@ namespace CEActZoneSelection.BwListing
                     doc.DossierBlackListAllLastUpdate = sFileBLNameModifiedTime;
                     doc.DossierBlackListInvalidLastUpdate = sFileBLNameInvalidModifiedTime;
                     doc.DossierWhiteListAllLastUpdate = sFileWLNameModifiedTime;
-                    doc.DossierWhiteListInvalidLastUpdate = sFileWLNameModifiedInvalidTime;
+                    doc.DossierWhiteListInvalidLastUpdate = sFileWLNameInvalidModifiedTime;
                 }
             }
         }
