@@ -663,9 +663,9 @@ namespace CEActZoneSelection.Settings
 			xnRoot = xml.CreateElement("ActionButtons");
 			xeMain.AppendChild(xnRoot);
 
-			foreach (ZoneSelectionActionButton zsf in ActionButtons)
+			foreach (ZoneSelectionActionButton button in ActionButtons)
 			{
-				xnRoot.AppendChild(zsf.SaveToXml(xml));
+				xnRoot.AppendChild(button.SaveToXml(xml));
 			}
 
 			return xeMain;
