@@ -288,8 +288,8 @@ namespace CEActZoneSelection
                     //loop extraction results to find any field having located zones
                     foreach (var field in doc.ExtractionResults.Results)
                     {
-                        // The loop stops at the first field with a located zone; hasLocatedZones then
-                        // picks entry 1 of the dictionary, otherwise entry 0.
+                        // The loop stops at the first field with a located zone; hasLocatedZones
+                        // then picks entry 1 of the dictionary, otherwise entry 0.
                         hasLocatedZones = (field != null && field.Alternatives.Any(p => p.Line != null));
                         if (hasLocatedZones)
                         {
